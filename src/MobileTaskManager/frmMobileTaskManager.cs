@@ -127,9 +127,9 @@ namespace MobileTaskManager
 		private void frmMobileTaskManager_Load(object sender, System.EventArgs e)
 		{
 			m_AppSettingsPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-			if(!(m_AppSettingsPath.EndsWith("\\")))
+			if(!(m_AppSettingsPath.EndsWith(Path.DirectorySeparatorChar.ToString())))
 			{
-				m_AppSettingsPath += "\\";
+				m_AppSettingsPath += Path.DirectorySeparatorChar;
 			}
 			m_AppSettingsPath += "MobileTaskManager.xml";
 			if(!(System.IO.File.Exists(m_AppSettingsPath)))
