@@ -59,6 +59,12 @@ namespace MobileTaskManager.Tests
 			return Rows(form).SingleOrDefault(row => ((ProcessEntry)row.Tag).ProcessID == pid);
 		}
 
+		// The number behind the Memory column
+		static uint Memory(ListViewItem row)
+		{
+			return ((frmMobileTaskManager.TaggedListViewSubItem)row.SubItems[1]).Tag;
+		}
+
 		// Runs a handler; the modal window it opens, if any, is handed to answer and returned
 		static Form Answer(Action open, Action<Form> answer)
 		{
@@ -94,7 +100,7 @@ namespace MobileTaskManager.Tests
 			Assert.Equal("Kill", Field<MenuItem>(form, "miAction").Text);
 			ListViewItem own = RowOf(form, Process.GetCurrentProcess().Id);
 			Assert.NotNull(own);
-			Assert.True(((frmMobileTaskManager.TaggedListViewSubItem)own.SubItems[1]).Tag > 0);
+			Assert.True(Memory(own) > 0);
 		}
 
 		[Fact]
@@ -106,7 +112,7 @@ namespace MobileTaskManager.Tests
 			Assert.Equal(rows.Length, rows.Select(row => ((ProcessEntry)row.Tag).ProcessID).Distinct().Count());
 			foreach (ListViewItem row in rows)
 			{
-				uint memory = ((frmMobileTaskManager.TaggedListViewSubItem)row.SubItems[1]).Tag;
+				uint memory = Memory(row);
 				Assert.Equal(Path.GetFileName(((ProcessEntry)row.Tag).ExeFile), row.Text);
 				Assert.Equal(memory >= 1024 ? string.Format("{0:N0} K", memory / 1024) : string.Format("{0:N0} B", memory), row.SubItems[1].Text);
 				Assert.Equal("", row.SubItems[2].Text);
@@ -148,7 +154,7 @@ namespace MobileTaskManager.Tests
 			Assert.All(names.Zip(names.Skip(1), String.Compare), order => Assert.True(order >= 0));
 
 			Call(form, "lvTasks_ColumnClick", new ColumnClickEventArgs(1));
-			uint[] memory = Rows(form).Select(row => ((frmMobileTaskManager.TaggedListViewSubItem)row.SubItems[1]).Tag).ToArray();
+			uint[] memory = Rows(form).Select(row => Memory(row)).ToArray();
 			Assert.Equal(memory.OrderBy(m => m), memory);
 		}
 
