@@ -86,9 +86,13 @@ namespace MobileTaskManager.Tests
 			return dialog;
 		}
 
+		// A process started for the test, once it has become sleep (before that it is a fork of this host)
 		static Process Sleep()
 		{
-			return Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
+			Process sleep = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
+			while (File.ReadAllText("/proc/" + sleep.Id + "/comm") != "sleep\n")
+				System.Threading.Thread.Sleep(10);
+			return sleep;
 		}
 
 		[Fact]
