@@ -161,7 +161,6 @@ namespace MobileTaskManager
 
         foreach (ProcessEntry entry in Processes)
         {
-          Process proc = Process.GetProcessById((int)entry.ProcessID);
           uint ProcId = (uint)entry.ProcessID;
           uint Mem = GetMemUsage(ProcId);
           ListViewItem item = null;
@@ -169,6 +168,7 @@ namespace MobileTaskManager
 
           try
           {
+            Process proc = Process.GetProcessById((int)entry.ProcessID);
             if (proc.MainWindowHandle != IntPtr.Zero)
             {
               StringBuilder sb = new StringBuilder(255);

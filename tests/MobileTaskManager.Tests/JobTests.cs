@@ -141,6 +141,13 @@ namespace MobileTaskManager.Tests
 			}
 			Call(form, "miRefresh_Click");
 			Assert.Null(RowOf(form, sleep.Id));
+
+			// A process that ends while the list is read (the list lets events run after each row)
+			sleep = Sleep();
+			form.BeginInvoke((MethodInvoker)delegate { sleep.Kill(); sleep.WaitForExit(); });
+			Call(form, "miRefresh_Click");
+			Assert.True(sleep.HasExited);
+			Assert.NotNull(RowOf(form, Process.GetCurrentProcess().Id));
 		}
 
 		[Fact]
