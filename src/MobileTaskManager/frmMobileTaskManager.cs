@@ -161,8 +161,7 @@ namespace MobileTaskManager
 
         foreach (ProcessEntry entry in Processes)
         {
-          uint ProcId = (uint)entry.ProcessID;
-          uint Mem = GetMemUsage(ProcId);
+          uint Mem = GetMemUsage(entry.ProcessID);
           ListViewItem item = null;
           string caption = string.Empty;
 
